@@ -1,0 +1,7 @@
+namespace SelneRix.Models.RouteViewModels
+{
+    public class RouteCheckpointName : RouteCheckpoint
+    {
+        public string Name { get; set; }
+    }
+}

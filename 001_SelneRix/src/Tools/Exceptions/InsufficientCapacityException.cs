@@ -1,0 +1,6 @@
+namespace SelneRix.Tools.Exceptions
+{
+    class InsufficientCapacityException
+    {
+    }
+}

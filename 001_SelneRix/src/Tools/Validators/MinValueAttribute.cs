@@ -1,0 +1,22 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace SelneRix.Tools.Validators
+{
+    public class MinValueAttribute : ValidationAttribute
+    {
+        private readonly double _minValue;
+
+        public MinValueAttribute(double minValue)
+        {
+            _minValue = minValue;
+        }
+
+        public override bool IsValid(object value)
+        {
+            if (value == null)
+                return true;
+
+            return (double)value >= _minValue;
+        }
+    }
+}
