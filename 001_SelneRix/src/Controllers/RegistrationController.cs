@@ -5,8 +5,6 @@ using System.Linq;
 using System.Security.Claims;
 using System.Security.Principal;
 using SelneRix.Data;
-using SelneRix.Export;
-using SelneRix.Import;
 using SelneRix.Models;
 using SelneRix.Models.RegistrationViewModels;
 using SelneRix.Services;

@@ -11,6 +11,8 @@ using IdentityServer4.EntityFramework.DbContexts;
 using IdentityServer4.EntityFramework.Mappers;
 using IdentityServer4.EntityFramework.Entities;
 using IdentityServer4.Models;
+using Client = IdentityServer4.Models.Client;
+using Secret = IdentityServer4.Models.Secret;
 
 namespace NorleZa.Controllers
 {
@@ -195,7 +197,7 @@ namespace NorleZa.Controllers
         /// </summary>
         private List<SelectListItem> GetAllGrantTypes()
         {
-            return GrantTypes.List("authorization_code", "client_credentials", "hybrid", "implicit", "password").Select(p => new SelectListItem() { Text = p, Value = p }).ToList();
+            return new[] { "authorization_code", "client_credentials", "hybrid", "implicit", "password" }.Select(p => new SelectListItem() { Text = p, Value = p }).ToList();
         }
 
         /// <summary>

@@ -139,7 +139,7 @@ namespace NorleZa.Controllers
                 }
 
                 //remove all role assignments for the user
-                var allRoles = await _roleManager.Roles.Select(p => p.Name).ToListAsync();
+                var allRoles = await _userManager.GetRolesAsync(user);
                 await _userManager.RemoveFromRolesAsync(user, allRoles);
                 _applicationDbContext.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 await _applicationDbContext.SaveChangesAsync();
