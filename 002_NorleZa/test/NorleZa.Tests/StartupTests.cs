@@ -3,7 +3,8 @@ using Xunit;
 
 namespace NorleZa.Tests
 {
-    public class StartupTests : IClassFixture<NorleZaFactory>
+    [Collection("NorleZa")]
+    public class StartupTests
     {
         private readonly NorleZaFactory _factory;
 
