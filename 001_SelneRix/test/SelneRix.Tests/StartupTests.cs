@@ -6,7 +6,8 @@ using Xunit;
 
 namespace SelneRix.Tests
 {
-    public class StartupTests : IClassFixture<SelneRixFactory>
+    [Collection("SelneRix")]
+    public class StartupTests
     {
         private readonly SelneRixFactory _factory;
 

@@ -131,6 +131,7 @@ namespace SelneRix.Controllers.API.v1._0
                 return Conflict("Registration already checked in");
             }
             reg.CheckInDate = model.Time;
+            reg.AmountPaid += model.MoneyPaid;
             _context.SaveChanges();
             return Ok();
         }
