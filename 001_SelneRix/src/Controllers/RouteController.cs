@@ -129,7 +129,7 @@ namespace SelneRix.Controllers
 
             data.AvailableCheckpoints = _context.Checkpoints.Where(p => 
                 p.EventId == data.EventId &&
-                !data.Checkpoints.Any(x => x.CheckpointId == p.CheckpointId)
+                !data.Checkpoints.Select(x => x.CheckpointId).Contains(p.CheckpointId)
             ).Select(p => new SelectListItem()
             {
                 Value = p.CheckpointId.ToString(),
@@ -196,7 +196,7 @@ namespace SelneRix.Controllers
 
             model.AvailableCheckpoints = _context.Checkpoints.Where(p => 
                 p.EventId == model.EventId &&
-                model.Checkpoints.Any(x => x.CheckpointId == p.CheckpointId) == false
+                model.Checkpoints.Select(x => x.CheckpointId).Contains(p.CheckpointId) == false
             ).Select(p => new SelectListItem()
             {
                 Value = p.CheckpointId.ToString(),
