@@ -61,10 +61,6 @@ namespace SelneRix.Controllers
                 .OrderBy(p => p.RegistrationId)
                 .Where(p => p.EventId == eventId);
 
-            ViewBag.MaxPage = Math.Ceiling((double)registrations.Count() / 20);
-
-            registrations = registrations.Skip((page - 1) * 20).Take(20);
-
             if (!string.IsNullOrWhiteSpace(searchString))
             {
                 searchString = searchString.ToLower();
@@ -75,6 +71,10 @@ namespace SelneRix.Controllers
                     || p.Email.ToLower().StartsWith(searchString)
                     || p.Phone.ToLower().StartsWith(searchString));
             }
+
+            ViewBag.MaxPage = Math.Ceiling((double)registrations.Count() / 20);
+
+            registrations = registrations.Skip((page - 1) * 20).Take(20);
 
             return View(registrations.ToList());
         }

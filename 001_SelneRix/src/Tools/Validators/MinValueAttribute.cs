@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel.DataAnnotations;
 
 namespace SelneRix.Tools.Validators
@@ -16,7 +17,7 @@ namespace SelneRix.Tools.Validators
             if (value == null)
                 return true;
 
-            return (double)value >= _minValue;
+            return Convert.ToDouble(value) >= _minValue;
         }
     }
 }
