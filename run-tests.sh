@@ -13,4 +13,10 @@ as_postgres pg_ctl -D "$data" -o "-p $port -k /tmp -c listen_addresses=localhost
 trap 'as_postgres pg_ctl -D "$data" -m fast -w stop >/dev/null; rm -rf "$data"' EXIT
 
 export TEST_POSTGRES="Host=localhost;Port=$port;Username=postgres"
-dotnet test SelneRixNorleZa.sln "$@"
+set +e
+dotnet test SelneRixNorleZa.sln "$@" | tee "$data/test.log"
+status=${PIPESTATUS[0]}
+# One closing line for all test projects: "N passed, N failed".
+grep -o 'Failed: *[0-9]*, Passed: *[0-9]*' "$data/test.log" \
+  | awk -F'[:,] *' '{ failed += $2; passed += $4 } END { printf "tests: %d passed, %d failed\n", passed, failed }'
+exit "$status"
