@@ -4,6 +4,7 @@ using IdentityServer4.EntityFramework.Mappers;
 using IdentityServer4.Models;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Identity;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
@@ -48,6 +49,9 @@ namespace NorleZa
                 .AddConfigurationStore(options => options.ConfigureDbContext = b => b.UseNpgsql(connectionString))
                 .AddOperationalStore(options => options.ConfigureDbContext = b => b.UseNpgsql(connectionString))
                 .AddAspNetIdentity<ApplicationUser>();
+
+            // IdentityServer makes the sign-in cookie SameSite=None, which browsers refuse over plain http.
+            services.ConfigureApplicationCookie(options => options.Cookie.SameSite = SameSiteMode.Lax);
         }
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env)

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Threading.Tasks;
 using Xunit;
@@ -27,6 +28,8 @@ namespace NorleZa.Tests
 
             var right = await PostForm(browser, "/Account/Login", "/Account/Login", ("username", "admin"), ("password", "Admin123!"), ("returnUrl", "/Clients"));
             Assert.Equal("/Clients", right.Headers.Location.OriginalString);
+            // A browser keeps the sign-in cookie over plain http only when it is not SameSite=None.
+            Assert.Contains("samesite=lax", right.Headers.GetValues("Set-Cookie").Single(p => p.StartsWith(".AspNetCore.Identity.Application")));
             Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync("/Clients")).StatusCode);
         }
 
