@@ -38,14 +38,12 @@ namespace SelneRix.Controllers
         /// Volitelný parametr, pokud je předaný, filtruje se podle stringu.
         /// </param>
         /// <returns>Stránka se seznamem akcí administrovaných uživatelem.</returns>
-        [Authorize(Roles = "admin")]
         public IActionResult Index(int page = 1, string searchString="", bool notFound = false)
         {
             ViewData["Page"] = page;
             ViewData["CurrentFilter"] = searchString;
             ViewData["NotFound"] = notFound;
             ViewData["Title"] = "Moje akce";
-            ViewBag.MaxPage = Math.Ceiling(_context.Events.Count() / 20.0);
             page--;
             if (page < 0)
             {
@@ -57,6 +55,7 @@ namespace SelneRix.Controllers
             {
                 eventsContext= eventsContext.Where(p => p.Name.Contains(searchString));
             }
+            ViewBag.MaxPage = Math.Ceiling(eventsContext.Count() / 20.0);
             
 
             List<ListEventsViewModel> vals = GetListData(page, eventsContext);
@@ -89,7 +88,6 @@ namespace SelneRix.Controllers
             ViewData["CurrentFilter"] = searchString;
             ViewData["NotFound"] = notFound;
             ViewData["Title"] = "Všechny akce";
-            ViewBag.MaxPage = Math.Ceiling(_context.Events.Count() / 20.0);
             ViewBag.Page = page;
             page--;
             if (page < 0)
@@ -102,6 +100,7 @@ namespace SelneRix.Controllers
             {
                 eventsContext = eventsContext.Where(p => p.Name.Contains(searchString));
             }
+            ViewBag.MaxPage = Math.Ceiling(eventsContext.Count() / 20.0);
             
 
             var vals = GetListData(page, eventsContext);

@@ -46,9 +46,13 @@ namespace SelneRix.Tests
             }
             var admin = _factory.Admin();
 
-            var index = await Page(admin, "/Events/Index?searchString=Seznam");
+            // "Moje akce" is the web user's way to its events; its pager counts only the listed ones.
+            var web = _factory.Browser(UserId, "web");
+            var index = await Page(web, "/Events/Index?searchString=Seznam");
             Assert.Contains("Seznam moje", index);
             Assert.DoesNotContain("Seznam cizí", index);
+            Assert.Contains("Strana 1 z 1", index);
+            Assert.Contains("Strana 1 z 1", await Page(web, "/Events/Index"));
 
             var first = await Page(admin, "/Events/All?searchString=Seznam cizí");
             Assert.Contains("Seznam cizí 19", first);
@@ -57,7 +61,8 @@ namespace SelneRix.Tests
             var second = await Page(admin, "/Events/All?page=2&searchString=Seznam cizí");
             Assert.Contains("Seznam cizí 20", second);
             Assert.DoesNotContain("Seznam cizí 19", second);
-            Assert.Contains("Strana 2 z", second);
+            Assert.Contains("Strana 2 z 2", second);
+            Assert.DoesNotContain(">Další<", second);
         }
 
         [Fact]

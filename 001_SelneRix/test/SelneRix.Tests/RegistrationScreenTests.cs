@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ClosedXML.Excel;
 using SelneRix.Models;
@@ -110,6 +111,10 @@ namespace SelneRix.Tests
             (string, string)[] Fields(string email) => new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "2"), ("RegistrationDate", "2027-01-02T00:00"),
                 ("Name", "Barbora"), ("Surname", "Malá"), ("Email", email), ("Phone", "606 111 222"), ("SelectedRouteId", ev.Route.RouteId.ToString()) };
 
+            // Only the event's routes are offered: a registration has a route.
+            var routes = Regex.Match(await Page(admin, edit), "<select[^>]*name=\"SelectedRouteId\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
+            Assert.Equal(new[] { ev.Route.RouteId.ToString() }, Regex.Matches(routes, "value=\"(\\d*)\"").Select(p => p.Groups[1].Value));
+
             var refused = await PostForm(admin, edit, edit, Fields("adam@example.com"));
             Assert.Contains("Někdo se stejným emailem už je na událost přihlášený", WebUtility.HtmlDecode(await refused.Content.ReadAsStringAsync()));
 
@@ -142,6 +147,26 @@ namespace SelneRix.Tests
             var added = await admin.GetAsync($"/Registration/AddService?{Of(ev, 2)}&serviceId={parking.ServiceId}");
             Assert.Equal(HttpStatusCode.Redirect, added.StatusCode);
             Assert.Equal(1, Count(parking.ServiceId));
+
+            // A service that is not countable and has several options: the form, as rendered, posts a count of 1.
+            var storage = _factory.Db(c =>
+            {
+                var service = new Service { EventId = ev.Id, Name = "Úschovna" };
+                service.ServiceOptions.Add(new ServiceOption { Name = "Kolo", Price = 30 });
+                service.ServiceOptions.Add(new ServiceOption { Name = "Zavazadlo", Price = 10 });
+                return c.Services.Add(service).Entity;
+            });
+            async Task PostRendered(string form, string action, string option)
+            {
+                var fields = Regex.Matches(await admin.GetStringAsync(form), "<input type=\"hidden\"[^>]* name=\"(\\w+)\" value=\"([^\"]*)\"")
+                    .Where(p => p.Groups[1].Value != "__RequestVerificationToken").Select(p => (p.Groups[1].Value, p.Groups[2].Value));
+                await PostForm(admin, form, action, fields.Append(("SelectedOptionId", storage.ServiceOptions.Single(p => p.Name == option).ServiceOptionId.ToString())).ToArray());
+            }
+            int StorageOption() => _factory.Db(c => c.SelectedServices.Single(p => p.EventId == ev.Id && p.RegistrationId == 2 && p.ServiceId == storage.ServiceId).ServiceOptionId);
+            await PostRendered($"/Registration/AddService?{Of(ev, 2)}&serviceId={storage.ServiceId}", "/Registration/AddService", "Kolo");
+            Assert.Equal(1, Count(storage.ServiceId));
+            await PostRendered($"/Registration/EditService?{Of(ev, 2)}&serviceId={storage.ServiceId}", "/Registration/EditService", "Zavazadlo");
+            Assert.Equal((1, storage.ServiceOptions.Single(p => p.Name == "Zavazadlo").ServiceOptionId), (Count(storage.ServiceId), StorageOption()));
 
             var addShirt = $"/Registration/AddService?{Of(ev, 2)}&serviceId={ev.Shirt.ServiceId}";
             (string, string)[] Shirt(ServiceOption option, int count) => new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "2"), ("ServiceId", ev.Shirt.ServiceId.ToString()),
