@@ -159,7 +159,7 @@ namespace SelneRix.Tests
             async Task PostRendered(string form, string action, string option)
             {
                 var fields = Regex.Matches(await admin.GetStringAsync(form), "<input type=\"hidden\"[^>]* name=\"(\\w+)\" value=\"([^\"]*)\"")
-                    .Where(p => p.Groups[1].Value != "__RequestVerificationToken").Select(p => (p.Groups[1].Value, p.Groups[2].Value));
+                    .Select(p => (p.Groups[1].Value, p.Groups[2].Value));
                 await PostForm(admin, form, action, fields.Append(("SelectedOptionId", storage.ServiceOptions.Single(p => p.Name == option).ServiceOptionId.ToString())).ToArray());
             }
             int StorageOption() => _factory.Db(c => c.SelectedServices.Single(p => p.EventId == ev.Id && p.RegistrationId == 2 && p.ServiceId == storage.ServiceId).ServiceOptionId);
