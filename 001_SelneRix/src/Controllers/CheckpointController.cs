@@ -156,7 +156,7 @@ namespace SelneRix.Controllers
                     .Where(p => p.CheckpointId == model.CheckpointId).FirstOrDefault();
                 if (c == null)
                 {
-                    return RedirectToAction("Index", new { notFound = true });
+                    return RedirectToAction("Index", new { eventId = model.EventId, notFound = true });
                 }
                 if (c.EventId != model.EventId && !UserHasAccess(c.EventId))
                 {

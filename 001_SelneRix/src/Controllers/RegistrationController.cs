@@ -316,7 +316,7 @@ namespace SelneRix.Controllers
                 return NotFound();
             }
 
-            if (!UserHasAccess(model.EventId))
+            if (!UserHasAccess(eventId))
             {
                 return Forbid();
             }
@@ -360,7 +360,7 @@ namespace SelneRix.Controllers
 
             GetRegistrationServices(baseQuery, model);
 
-            GenerateCollectionsForEditRegistraion(model.EventId, model);
+            GenerateCollectionsForEditRegistraion(eventId, model);
 
             return View(model);
         }
@@ -464,7 +464,7 @@ namespace SelneRix.Controllers
 
             if (!model.Countable && model.AvailableOptions.Count() == 1)
             {
-                return RedirectToAction(nameof(Edit), new {saved = true, eventId, registrationId});
+                return RedirectToAction(nameof(Edit), new {noEdit = true, eventId, registrationId});
             }           
 
             return View(model);
@@ -473,6 +473,11 @@ namespace SelneRix.Controllers
         [HttpPost]
         public IActionResult AddService(AddServiceToRegistrationViewModel model)
         {
+            if (!UserHasAccess(model.EventId))
+            {
+                return Forbid();
+            }
+
             if (model.SelectedOptionId == 0)
             {
                 ModelState.AddModelError(string.Empty, "Nebyla zvolena možnost");
@@ -508,6 +513,11 @@ namespace SelneRix.Controllers
         [HttpPost]
         public IActionResult EditService(AddServiceToRegistrationViewModel model)
         {
+            if (!UserHasAccess(model.EventId))
+            {
+                return Forbid();
+            }
+
             if (model.SelectedOptionId == 0)
             {
                 ModelState.AddModelError(string.Empty, "Nebyla zvolena možnost");
@@ -566,6 +576,11 @@ namespace SelneRix.Controllers
         {
             var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == model.SelectedOptionId)
                 .FirstOrDefault();
+
+            if (option == null)
+            {
+                throw new NotFoundException();
+            }
 
             SelectedService selection = null;          
 

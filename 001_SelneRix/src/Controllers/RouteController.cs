@@ -161,7 +161,7 @@ namespace SelneRix.Controllers
         [HttpPost]
         public IActionResult Edit(int routeId, EditRouteViewModel model)
         {
-            var query = _context.Routes.Where(p => p.RouteId == routeId);
+            var query = _context.Routes.Where(p => p.RouteId == model.RouteId);
 
             var route = _context.Routes.Where(p => p.RouteId == model.RouteId).FirstOrDefault();
 
@@ -271,6 +271,9 @@ namespace SelneRix.Controllers
             {
                 return Forbid();
             }
+
+            if (!_context.Checkpoints.Any(p => p.CheckpointId == checkpointId && p.EventId == route.EventId))
+                return NotFound();
 
             try
             {

@@ -147,7 +147,7 @@ namespace SelneRix.Controllers
             {
                 return NotFound();
             }
-            if (!UserHasAccess(service.EventId))
+            if (!UserHasAccess(service.EventId) || !UserHasAccess(model.EventId))
             {
                 return Forbid();
             }
@@ -215,7 +215,7 @@ namespace SelneRix.Controllers
         [HttpPost]
         public IActionResult OptionEdit(int serviceId, int optionId, string name, string price, string capacity)
         {
-            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == optionId).FirstOrDefault();
+            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == optionId && p.ServiceId == serviceId).FirstOrDefault();
             if (UserHasAccessServiceId(serviceId) && option != null && decimal.TryParse(price, out decimal dec))
             { 
                 {
@@ -244,7 +244,7 @@ namespace SelneRix.Controllers
         [HttpPost]
         public IActionResult OptionDelete(int optionId, int serviceId)
         {
-            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == optionId).FirstOrDefault();
+            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == optionId && p.ServiceId == serviceId).FirstOrDefault();
             if (UserHasAccessServiceId(serviceId) && option != null)
             {
                 _context.Entry(option).State = Microsoft.EntityFrameworkCore.EntityState.Deleted;

@@ -3,6 +3,7 @@ using SelneRix.Data;
 using iTextSharp.text;
 using iTextSharp.text.pdf;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 
 namespace SelneRix.Tools
@@ -116,9 +117,10 @@ namespace SelneRix.Tools
             CheckpointPass startPass = null;
             CheckpointPass finishPass = null;
             int i = 0;
-            int c = _registration.Route.RouteCheckpoints.Count;
+            var routeCheckpoints = _registration.Route?.RouteCheckpoints ?? new List<RouteCheckpoint>();
+            int c = routeCheckpoints.Count;
             var missedSomething = false;
-            foreach (var checkpoint in _registration.Route.RouteCheckpoints.OrderBy(p => p.Order))
+            foreach (var checkpoint in routeCheckpoints.OrderBy(p => p.Order))
             {
                 checkPointTable.AddCell(new PdfPCell(new Phrase(checkpoint.Order.ToString(), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
                 string title = checkpoint.Checkpoint.Name;

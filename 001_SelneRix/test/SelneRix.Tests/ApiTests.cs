@@ -97,10 +97,11 @@ namespace SelneRix.Tests
             Assert.Equal("777123456", stored.GetProperty("phone").GetString());
             Assert.Equal(ev.ShirtM.ServiceOptionId, stored.GetProperty("services").EnumerateArray().Single(p => p.GetProperty("serviceId").GetInt32() == ev.Shirt.ServiceId).GetProperty("selectedOptionId").GetInt32());
 
-            var update = Form(ev, "Jana", "jana.nova@example.com", ev.Route.RouteId, 0, "123");
+            // The route is optional.
+            var update = Form(ev, "Jana", "jana.nova@example.com", null, 0, "123");
             Assert.Equal(HttpStatusCode.OK, (await Call(admin, HttpMethod.Put, $"Registration/{ev.Id}/{registrationId}", update)).Item1);
-            var saved = _factory.Db(c => c.Registrations.Where(p => p.EventId == ev.Id && p.RegistrationId == registrationId).Select(p => new { p.Email, Services = p.SelectedServices.Count }).Single());
-            Assert.Equal("jana.nova@example.com", saved.Email);
+            var saved = _factory.Db(c => c.Registrations.Where(p => p.EventId == ev.Id && p.RegistrationId == registrationId).Select(p => new { p.Email, p.RouteId, Services = p.SelectedServices.Count }).Single());
+            Assert.Equal(("jana.nova@example.com", (int?)null), (saved.Email, saved.RouteId));
             Assert.Equal(1, saved.Services);
             Assert.Equal(HttpStatusCode.NotFound, (await Get(admin, $"Registration/{ev.Id}/999")).Item1);
         }
@@ -117,7 +118,6 @@ namespace SelneRix.Tests
             Assert.Equal(HttpStatusCode.Conflict, await Register(Form(ev, "Jan", "adam@example.com", ev.Route.RouteId)));
             Assert.Equal(HttpStatusCode.Conflict, await Register(Form(ev, "Jan", "jan@example.com", ev.Route.RouteId, 0, "ID-Adam")));
             Assert.Equal(HttpStatusCode.Conflict, await Register(Form(ev, "Jan", "jan@example.com", other.Route.RouteId)));
-            Assert.Equal(HttpStatusCode.BadRequest, await Register(Form(ev, "Jan", "jan@example.com", null)));
             Assert.Equal(HttpStatusCode.BadRequest, await Register(Form(ev, "Jan", "jan@example.com", ev.Route.RouteId, 1)));
             Assert.Equal(HttpStatusCode.BadRequest, await Register(Form(ev, "Jan", "jan@example.com", ev.Route.RouteId).Replace("\"selectedCount\":1", "\"selectedCount\":0")));
             Assert.Equal(HttpStatusCode.BadRequest, await Register(Form(ev, null, "jan@example.com", ev.Route.RouteId)));
@@ -156,6 +156,10 @@ namespace SelneRix.Tests
             Assert.Equal("2027-05-01T07:30:00", summary.GetProperty("checkInDate").GetString());
             Assert.Equal("2027-05-01T08:00:00", summary.GetProperty("checkpoints")[0].GetProperty("time").GetString());
             Assert.Equal(JsonValueKind.Null, summary.GetProperty("checkpoints")[1].GetProperty("time").ValueKind);
+
+            _factory.Db(c => c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 2).RouteId = null);
+            var (status, withoutRoute) = await Get(admin, $"CheckIn/Summary/{ev.Id}/2");
+            Assert.Equal((HttpStatusCode.OK, JsonValueKind.Null), (status, withoutRoute.GetProperty("route").ValueKind));
         }
 
         [Fact]

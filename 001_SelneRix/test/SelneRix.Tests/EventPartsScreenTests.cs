@@ -123,5 +123,30 @@ namespace SelneRix.Tests
             await PostForm(admin, "/Service?eventId=" + ev.Id, "/Service/Delete?serviceId=" + id);
             Assert.False(_factory.Db(c => c.Services.Any(p => p.ServiceId == id)));
         }
+
+        [Fact]
+        public async Task WebUserCannotReachAnotherEventsPartsThroughItsOwn()
+        {
+            var mine = TestEvent.Create(_factory, "Moje", UserId);
+            var other = TestEvent.Create(_factory, "Cizí", OtherUserId);
+            _factory.Db(c => c.Checkpoints.Single(p => p.CheckpointId == other.Start.CheckpointId).Name = "Cizí start");
+            var web = _factory.Browser(UserId, "web");
+            var form = "/Service/Edit?serviceId=" + mine.Shirt.ServiceId;
+            string Id(object id) => id.ToString();
+
+            await PostForm(web, form, "/Service/OptionEdit", ("serviceId", Id(mine.Shirt.ServiceId)), ("optionId", Id(other.ShirtL.ServiceOptionId)), ("name", "XXL"), ("price", "1"));
+            await PostForm(web, form, "/Service/OptionDelete", ("serviceId", Id(mine.Shirt.ServiceId)), ("optionId", Id(other.ShirtL.ServiceOptionId)));
+            Assert.Equal("L", _factory.Db(c => c.ServiceOptions.Single(p => p.ServiceOptionId == other.ShirtL.ServiceOptionId).Name));
+
+            var moved = await PostForm(web, form, form, ("ServiceId", Id(mine.Shirt.ServiceId)), ("EventId", Id(other.Id)), ("Name", "Tričko"));
+            Assert.Equal((HttpStatusCode.Forbidden, mine.Id), (moved.StatusCode, _factory.Db(c => c.Services.Single(p => p.ServiceId == mine.Shirt.ServiceId).EventId)));
+
+            await PostForm(web, form, "/Route/AddCheckpoint", ("routeId", Id(mine.Route.RouteId)), ("checkpointId", Id(other.Start.CheckpointId)));
+            Assert.Equal(2, _factory.Db(c => c.RouteCheckpoints.Count(p => p.RouteId == mine.Route.RouteId)));
+
+            // An invalid route form shows again the checkpoints of the route whose access was checked.
+            var invalid = await PostForm(web, form, "/Route/Edit?routeId=" + other.Route.RouteId, ("model.RouteId", Id(mine.Route.RouteId)), ("model.Name", ""));
+            Assert.DoesNotContain("Cizí start", await invalid.Content.ReadAsStringAsync());
+        }
     }
 }

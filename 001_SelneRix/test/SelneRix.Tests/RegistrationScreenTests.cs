@@ -74,6 +74,9 @@ namespace SelneRix.Tests
             Assert.Contains("Celkový čas 06:00:00", text);
             Assert.Contains("Celkové pořadí 2.", text);
             Assert.Contains("Zbývá zaplatit 50 Kč", text);
+
+            _factory.Db(c => c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 2).RouteId = null);
+            Assert.Equal(HttpStatusCode.OK, (await _factory.Admin().GetAsync("/Registration/SummaryPdf?" + Of(ev, 2))).StatusCode);
         }
 
         [Fact]
@@ -206,7 +209,9 @@ namespace SelneRix.Tests
         public async Task UserWhoDoesNotAdministrateTheEventIsRefused()
         {
             var ev = TestEvent.Create(_factory, "Cizí", OtherUserId);
-            ev.Register(_factory, "Adam");
+            var mine = TestEvent.Create(_factory, "Moje", UserId);
+            ev.Register(_factory, "Adam", shirts: 1);
+            mine.Register(_factory, "Eva");
             var web = _factory.Browser(UserId, "web");
 
             foreach (var url in new[] { "/Registration?eventId=" + ev.Id, "/Registration/Details?" + Of(ev, 1), "/Registration/SummaryPdf?" + Of(ev, 1), "/Registration/Edit?" + Of(ev, 1) })
@@ -216,6 +221,18 @@ namespace SelneRix.Tests
             var denied = await PostForm(web, "/Registration/Find", "/Registration/Find", ("EventId", ev.Id.ToString()), ("RegistrationId", "1"));
             Assert.Contains("K této akci nemáte přístup.", WebUtility.HtmlDecode(await denied.Content.ReadAsStringAsync()));
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AssignPayment", ("eventId", ev.Id.ToString()), ("registrationId", "1"), ("amount", "10"))).StatusCode);
+
+            // Services of the other event's registration, and an edit whose form names the user's own event.
+            var shirt = new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "1"), ("ServiceId", ev.Shirt.ServiceId.ToString()), ("Countable", "true"), ("SelectedOptionId", ev.ShirtL.ServiceOptionId.ToString()), ("Count", "3") };
+            _factory.Db(c => c.SelectedServices.Remove(c.SelectedServices.Single(p => p.EventId == ev.Id && p.ServiceId == ev.Shirt.ServiceId)));
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AddService", shirt)).StatusCode);
+            ev.Register(_factory, "Bára", shirts: 1);
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/EditService", shirt.Select(p => p.Item1 == "RegistrationId" ? (p.Item1, "2") : p).ToArray())).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/Edit?" + Of(ev, 1), ("model.EventId", mine.Id.ToString()),
+                ("model.RegistrationId", "1"), ("model.Name", "Jiný"), ("model.Surname", "Novák"), ("model.RegistrationDate", "2027-01-01T00:00"))).StatusCode);
+            Assert.Equal(("Adam", 1), _factory.Db(c => (c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 1).Name,
+                c.SelectedServices.Count(p => p.EventId == ev.Id && p.RegistrationId == 1))));
+            Assert.Equal(ev.ShirtM.ServiceOptionId, _factory.Db(c => c.SelectedServices.Single(p => p.EventId == ev.Id && p.RegistrationId == 2 && p.ServiceId == ev.Shirt.ServiceId).ServiceOptionId));
         }
     }
 }

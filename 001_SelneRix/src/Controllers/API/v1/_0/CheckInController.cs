@@ -155,7 +155,7 @@ namespace SelneRix.Controllers.API.v1._0
                 RegistrationDate = reg.RegistrationDate,
                 Name = reg.Name,
                 Surname = reg.Surname,
-                Route = reg.Route.Name,
+                Route = reg.Route?.Name,
                 IdentificationNumber = reg.IdentificationNumber,
                 Email = reg.Email,
                 CheckInDate = reg.CheckInDate,
@@ -173,7 +173,7 @@ namespace SelneRix.Controllers.API.v1._0
                     Count = p.Count,
                     Price = p.ServiceOption.Price
                 }).ToList(),
-                Checkpoints = reg.Route.RouteCheckpoints.OrderBy(p => p.Order).Select(p => new SummaryCheckpointViewModel
+                Checkpoints = reg.Route?.RouteCheckpoints.OrderBy(p => p.Order).Select(p => new SummaryCheckpointViewModel
                 {
                     Name = p.Checkpoint.Name,
                     Order = p.Order,

@@ -118,7 +118,7 @@ namespace SelneRix.Controllers.API.v1._0
             }
             if (!ModelState.IsValid)
             {
-                throw new ApiResultException() { ErrorText = $"Request body validation failed: {ModelState.FirstOrDefault().Value.Errors.FirstOrDefault().ErrorMessage}", ErrorCode = 400 };
+                throw new ApiResultException() { ErrorText = $"Request body validation failed: {ModelState.Values.SelectMany(p => p.Errors).FirstOrDefault()?.ErrorMessage}", ErrorCode = 400 };
             }
             var checkpoint = _context.Checkpoints.Where(p => p.CheckpointId == model.CheckpointId).FirstOrDefault();
             if (checkpoint == null)
@@ -169,6 +169,8 @@ namespace SelneRix.Controllers.API.v1._0
             }
             catch (Exception ex)
             {
+                // The pass that failed must not be saved again with the next one of a batch.
+                _context.ChangeTracker.Clear();
                 throw new ApiResultException() { ErrorText = ex.Message, ErrorCode = 500 };
             }
         }

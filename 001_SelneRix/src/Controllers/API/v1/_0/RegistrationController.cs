@@ -198,7 +198,7 @@ namespace SelneRix.Controllers.API.v1._0
 
 
                     // Check route
-                    if (!_context.Routes.Any(p => p.RouteId == form.SelectedRouteId && p.EventId == form.EventId))
+                    if (form.SelectedRouteId.HasValue && !_context.Routes.Any(p => p.RouteId == form.SelectedRouteId && p.EventId == form.EventId))
                     {
                         throw new ApiResultException() { ErrorResult = BadRequest("Invalid route id.") };
                     }
