@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using IdentityServer4.EntityFramework.DbContexts;
 using IdentityServer4.EntityFramework.Mappers;
@@ -97,7 +98,12 @@ namespace NorleZa
                 if (userManager.FindByNameAsync(userName).Result == null)
                 {
                     var admin = new ApplicationUser { UserName = userName };
-                    userManager.CreateAsync(admin, Configuration["Admin:Password"]).Wait();
+                    var result = userManager.CreateAsync(admin, Configuration["Admin:Password"]).Result;
+                    if (!result.Succeeded)
+                    {
+                        throw new InvalidOperationException("The admin user of Admin:UserName and Admin:Password was not created: "
+                            + string.Join(" ", result.Errors.Select(p => p.Description)));
+                    }
                     userManager.AddToRoleAsync(admin, "admin").Wait();
                 }
 

@@ -119,19 +119,19 @@ namespace NorleZa.Controllers
                     client.ClientSecrets.Add(new ClientSecret() { Type = "SharedSecret", Value = model.ClientSecret.Sha256() });
                 }
 
+                client.RedirectUris.Clear();
                 if (!String.IsNullOrWhiteSpace(model.RedirectUris))
                 {
-                    client.RedirectUris.Clear();
-                    foreach (var uri in model.RedirectUris.Split('\n'))
+                    foreach (var uri in model.RedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
                         client.RedirectUris.Add(new ClientRedirectUri() { RedirectUri = uri.Replace("\r", "") });
                     }
                 }
 
+                client.PostLogoutRedirectUris.Clear();
                 if (!String.IsNullOrWhiteSpace(model.PostLogoutRedirectUris))
                 {
-                    client.PostLogoutRedirectUris.Clear();
-                    foreach (var uri in model.PostLogoutRedirectUris.Split('\n'))
+                    foreach (var uri in model.PostLogoutRedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
                         client.PostLogoutRedirectUris.Add(new ClientPostLogoutRedirectUri() { PostLogoutRedirectUri = uri.Replace("\r", "") });
                     }
@@ -151,6 +151,8 @@ namespace NorleZa.Controllers
             return View(model);
         }
 
+        [HttpPost]
+        [ValidateAntiForgeryToken]
         public IActionResult Delete(int id)
         {
             var client = _configurationContext.Clients.Where(p => p.Id == id).FirstOrDefault();
@@ -248,13 +250,13 @@ namespace NorleZa.Controllers
                 // client.RedirectUris
                 if (!String.IsNullOrWhiteSpace(model.RedirectUris))
                 {
-                    client.RedirectUris = model.RedirectUris.Split('\n').Select(p => p.Replace("\r", "")).ToList();
+                    client.RedirectUris = model.RedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(p => p.Replace("\r", "")).ToList();
                 }
 
                 // client.PostLogoutRedirectUris
                 if (!String.IsNullOrWhiteSpace(model.PostLogoutRedirectUris))
                 {
-                    client.PostLogoutRedirectUris = model.PostLogoutRedirectUris.Split('\n').Select(p => p.Replace("\r", "")).ToList();
+                    client.PostLogoutRedirectUris = model.PostLogoutRedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(p => p.Replace("\r", "")).ToList();
                 }
 
                 _configurationContext.Clients.Add(client.ToEntity());

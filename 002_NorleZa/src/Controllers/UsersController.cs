@@ -134,8 +134,13 @@ namespace NorleZa.Controllers
                 //change password if provided
                 if (!string.IsNullOrWhiteSpace(model.Password))
                 {
-                    await _userManager.RemovePasswordAsync(user);
-                    await _userManager.AddPasswordAsync(user, model.Password);
+                    var result = await _userManager.ResetPasswordAsync(user, await _userManager.GeneratePasswordResetTokenAsync(user), model.Password);
+                    if (!result.Succeeded)
+                    {
+                        // The errors make ModelState invalid: the form is shown again with them, and nothing is changed.
+                        AddErrors(result);
+                        return await Edit(model);
+                    }
                 }
 
                 //remove all role assignments for the user
@@ -150,6 +155,7 @@ namespace NorleZa.Controllers
 
                 //update email if changed
                 user.Email = model.Email;
+                await _userManager.UpdateNormalizedEmailAsync(user);
                 _applicationDbContext.Entry(user).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                 await _applicationDbContext.SaveChangesAsync();
 

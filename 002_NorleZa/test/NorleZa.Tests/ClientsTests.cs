@@ -50,7 +50,11 @@ namespace NorleZa.Tests
             Assert.Contains("<dt>Require consent</dt><dd>True</dd>", details);
             Assert.Contains("<dt>Secrets</dt><dd>1</dd>", details);
 
-            await browser.GetAsync("/Clients/Delete/" + id);
+            // Deleting takes a posted form with its antiforgery token; a link or a cross-site page can't delete.
+            Assert.Equal(HttpStatusCode.MethodNotAllowed, (await browser.GetAsync("/Clients/Delete/" + id)).StatusCode);
+            Assert.Equal(HttpStatusCode.BadRequest, (await browser.PostAsync("/Clients/Delete/" + id, null)).StatusCode);
+            Assert.NotEmpty(await IdOf(browser, "web"));
+            await PostForm(browser, "/Clients", "/Clients/Delete/" + id);
             Assert.Empty(await IdOf(browser, "web"));
             Assert.Equal("/?notFound=True", (await browser.GetAsync("/Clients/Edit/" + id)).Headers.Location.OriginalString);
         }

@@ -2,6 +2,9 @@ using System.Net;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Identity;
+using Microsoft.Extensions.DependencyInjection;
+using NorleZa.Models;
 using Xunit;
 using static NorleZa.Tests.NorleZaFactory;
 
@@ -37,6 +40,11 @@ namespace NorleZa.Tests
             Assert.Contains("<dt>Email</dt><dd>petr@example.com</dd>", details);
             Assert.Contains("<dt>Roles</dt><dd>web</dd>", details);
 
+            // A password that fails the rules is refused and the old one stays.
+            var weak = await PostForm(browser, "/Users/Edit/" + id, "/Users/Edit/" + id, ("Username", "petr"), ("Email", "petr@example.com"), ("Password", "short"));
+            Assert.Contains("Passwords must be at least 6 characters.", await weak.Content.ReadAsStringAsync());
+            Assert.Equal(HttpStatusCode.Redirect, (await PostForm(_factory.Browser(), "/Account/Login", "/Account/Login", ("username", "petr"), ("password", "Petr123!"))).StatusCode);
+
             var edited = await PostForm(browser, "/Users/Edit/" + id, "/Users/Edit/" + id, ("Username", "petr"), ("Email", "petr2@example.com"),
                 ("Password", "Petr456!"), ("Roles", "admin"));
             Assert.Equal(HttpStatusCode.Redirect, edited.StatusCode);
@@ -45,6 +53,12 @@ namespace NorleZa.Tests
             Assert.Contains("<dt>Roles</dt><dd>admin</dd>", details);
             var signIn = await PostForm(_factory.Browser(), "/Account/Login", "/Account/Login", ("username", "petr"), ("password", "Petr456!"));
             Assert.Equal(HttpStatusCode.Redirect, signIn.StatusCode);
+            using (var scope = _factory.Services.CreateScope())
+            {
+                var users = scope.ServiceProvider.GetRequiredService<UserManager<ApplicationUser>>();
+                Assert.Equal(id, (await users.FindByEmailAsync("petr2@example.com"))?.Id);
+                Assert.Null(await users.FindByEmailAsync("petr@example.com"));
+            }
 
             await PostForm(browser, "/Users", "/Users/Delete/" + id);
             Assert.Empty(await IdOf(browser, "petr"));
