@@ -114,7 +114,7 @@ namespace SelneRix.Tests
             (string, string)[] Fields(string email) => new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "2"), ("RegistrationDate", "2027-01-02T00:00"),
                 ("Name", "Barbora"), ("Surname", "Malá"), ("Email", email), ("Phone", "606 111 222"), ("SelectedRouteId", ev.Route.RouteId.ToString()) };
 
-            // Only the event's routes are offered: a registration has a route.
+            // Only the event's routes are offered.
             var routes = Regex.Match(await Page(admin, edit), "<select[^>]*name=\"SelectedRouteId\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
             Assert.Equal(new[] { ev.Route.RouteId.ToString() }, Regex.Matches(routes, "value=\"(\\d*)\"").Select(p => p.Groups[1].Value));
 
