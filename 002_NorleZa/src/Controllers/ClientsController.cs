@@ -124,7 +124,7 @@ namespace NorleZa.Controllers
                 {
                     foreach (var uri in model.RedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
-                        client.RedirectUris.Add(new ClientRedirectUri() { RedirectUri = uri.Replace("\r", "") });
+                        client.RedirectUris.Add(new ClientRedirectUri() { RedirectUri = uri });
                     }
                 }
 
@@ -133,7 +133,7 @@ namespace NorleZa.Controllers
                 {
                     foreach (var uri in model.PostLogoutRedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
                     {
-                        client.PostLogoutRedirectUris.Add(new ClientPostLogoutRedirectUri() { PostLogoutRedirectUri = uri.Replace("\r", "") });
+                        client.PostLogoutRedirectUris.Add(new ClientPostLogoutRedirectUri() { PostLogoutRedirectUri = uri });
                     }
                 }
 
@@ -250,13 +250,13 @@ namespace NorleZa.Controllers
                 // client.RedirectUris
                 if (!String.IsNullOrWhiteSpace(model.RedirectUris))
                 {
-                    client.RedirectUris = model.RedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(p => p.Replace("\r", "")).ToList();
+                    client.RedirectUris = model.RedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                 }
 
                 // client.PostLogoutRedirectUris
                 if (!String.IsNullOrWhiteSpace(model.PostLogoutRedirectUris))
                 {
-                    client.PostLogoutRedirectUris = model.PostLogoutRedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(p => p.Replace("\r", "")).ToList();
+                    client.PostLogoutRedirectUris = model.PostLogoutRedirectUris.Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToList();
                 }
 
                 _configurationContext.Clients.Add(client.ToEntity());
