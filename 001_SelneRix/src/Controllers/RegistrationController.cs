@@ -574,7 +574,7 @@ namespace SelneRix.Controllers
 
         private void AddServiceUsingModel(AddServiceToRegistrationViewModel model, bool update = false)
         {
-            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == model.SelectedOptionId)
+            var option = _context.ServiceOptions.Where(p => p.ServiceOptionId == model.SelectedOptionId && p.ServiceId == model.ServiceId && p.Service.EventId == model.EventId)
                 .FirstOrDefault();
 
             if (option == null)
@@ -587,7 +587,7 @@ namespace SelneRix.Controllers
             if (update)
             {
                 selection = _context.SelectedServices.Where(p =>
-                    p.RegistrationId == model.RegistrationId && p.ServiceId == model.ServiceId).FirstOrDefault();
+                    p.RegistrationId == model.RegistrationId && p.EventId == model.EventId && p.ServiceId == model.ServiceId).FirstOrDefault();
             }
 
             if (option.Capacity != null && !model.SkipCapacityCheck)

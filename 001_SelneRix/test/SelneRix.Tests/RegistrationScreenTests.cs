@@ -228,11 +228,13 @@ namespace SelneRix.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AddService", shirt)).StatusCode);
             ev.Register(_factory, "Bára", shirts: 1);
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/EditService", shirt.Select(p => p.Item1 == "RegistrationId" ? (p.Item1, "2") : p).ToArray())).StatusCode);
+            var foreignService = await PostForm(web, "/Registration/Find", "/Registration/EditService", shirt.Select(p => p.Item1 == "RegistrationId" ? (p.Item1, "2") : p.Item1 == "EventId" ? (p.Item1, mine.Id.ToString()) : p.Item1 == "Count" ? (p.Item1, "9") : p).ToArray());
+            Assert.EndsWith("notFound=True", foreignService.Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/Edit?" + Of(ev, 1), ("model.EventId", mine.Id.ToString()),
                 ("model.RegistrationId", "1"), ("model.Name", "Jiný"), ("model.Surname", "Novák"), ("model.RegistrationDate", "2027-01-01T00:00"))).StatusCode);
             Assert.Equal(("Adam", 1), _factory.Db(c => (c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 1).Name,
                 c.SelectedServices.Count(p => p.EventId == ev.Id && p.RegistrationId == 1))));
-            Assert.Equal(ev.ShirtM.ServiceOptionId, _factory.Db(c => c.SelectedServices.Single(p => p.EventId == ev.Id && p.RegistrationId == 2 && p.ServiceId == ev.Shirt.ServiceId).ServiceOptionId));
+            Assert.Equal((ev.ShirtM.ServiceOptionId, 1), _factory.Db(c => c.SelectedServices.Where(p => p.EventId == ev.Id && p.RegistrationId == 2 && p.ServiceId == ev.Shirt.ServiceId).AsEnumerable().Select(p => (p.ServiceOptionId, p.Count)).Single()));
         }
     }
 }
