@@ -111,12 +111,15 @@ namespace SelneRix.Tests
             ev.Register(_factory, "Bára");
             var admin = _factory.Admin();
             var edit = "/Registration/Edit?" + Of(ev, 2);
-            (string, string)[] Fields(string email) => new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "2"), ("RegistrationDate", "2027-01-02T00:00"),
-                ("Name", "Barbora"), ("Surname", "Malá"), ("Email", email), ("Phone", "606 111 222"), ("SelectedRouteId", ev.Route.RouteId.ToString()) };
+            (string, string)[] Fields(string email, string route = "") => new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "2"), ("RegistrationDate", "2027-01-02T00:00"),
+                ("Name", "Barbora"), ("Surname", "Malá"), ("Email", email), ("Phone", "606 111 222"), ("SelectedRouteId", route) };
+            int? Route() => _factory.Db(c => c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 2).RouteId);
 
-            // Only the event's routes are offered.
+            // A registration without a route has "-" chosen, then only the event's routes are offered.
+            _factory.Db(c => c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 2).RouteId = null);
             var routes = Regex.Match(await Page(admin, edit), "<select[^>]*name=\"SelectedRouteId\"[^>]*>(.*?)</select>", RegexOptions.Singleline).Groups[1].Value;
-            Assert.Equal(new[] { ev.Route.RouteId.ToString() }, Regex.Matches(routes, "value=\"(\\d*)\"").Select(p => p.Groups[1].Value));
+            Assert.Equal(new[] { "", ev.Route.RouteId.ToString() }, Regex.Matches(routes, "value=\"(\\d*)\"").Select(p => p.Groups[1].Value));
+            Assert.DoesNotContain("selected", routes);
 
             var refused = await PostForm(admin, edit, edit, Fields("adam@example.com"));
             Assert.Contains("Někdo se stejným emailem už je na událost přihlášený", WebUtility.HtmlDecode(await refused.Content.ReadAsStringAsync()));
@@ -124,7 +127,13 @@ namespace SelneRix.Tests
             var saved = await PostForm(admin, edit, edit, Fields("barbora@example.com"));
             Assert.Contains("Změny byly uloženy.", await Page(admin, saved.Headers.Location.OriginalString));
             var registration = _factory.Db(c => c.Registrations.Single(p => p.EventId == ev.Id && p.RegistrationId == 2));
-            Assert.Equal(("Barbora", "Malá", "barbora@example.com", "606111222"), (registration.Name, registration.Surname, registration.Email, registration.Phone));
+            Assert.Equal(("Barbora", "Malá", "barbora@example.com", "606111222", (int?)null), (registration.Name, registration.Surname, registration.Email, registration.Phone, registration.RouteId));
+
+            // A chosen route is kept, and "-" clears it again.
+            await PostForm(admin, edit, edit, Fields("barbora@example.com", ev.Route.RouteId.ToString()));
+            Assert.Equal(ev.Route.RouteId, Route());
+            await PostForm(admin, edit, edit, Fields("barbora@example.com"));
+            Assert.Null(Route());
         }
 
         [Fact]
