@@ -232,12 +232,13 @@ namespace SelneRix.Tests
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AssignPayment", ("eventId", ev.Id.ToString()), ("registrationId", "1"), ("amount", "10"))).StatusCode);
 
             // Services of the other event's registration, and an edit whose form names the user's own event.
-            var shirt = new[] { ("EventId", ev.Id.ToString()), ("RegistrationId", "1"), ("ServiceId", ev.Shirt.ServiceId.ToString()), ("Countable", "true"), ("SelectedOptionId", ev.ShirtL.ServiceOptionId.ToString()), ("Count", "3") };
+            (string, string)[] Shirt(int eventId, int registrationId, int count) => new[] { ("EventId", eventId.ToString()), ("RegistrationId", registrationId.ToString()),
+                ("ServiceId", ev.Shirt.ServiceId.ToString()), ("Countable", "true"), ("SelectedOptionId", ev.ShirtL.ServiceOptionId.ToString()), ("Count", count.ToString()) };
             _factory.Db(c => c.SelectedServices.Remove(c.SelectedServices.Single(p => p.EventId == ev.Id && p.ServiceId == ev.Shirt.ServiceId)));
-            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AddService", shirt)).StatusCode);
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/AddService", Shirt(ev.Id, 1, 3))).StatusCode);
             ev.Register(_factory, "Bára", shirts: 1);
-            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/EditService", shirt.Select(p => p.Item1 == "RegistrationId" ? (p.Item1, "2") : p).ToArray())).StatusCode);
-            var foreignService = await PostForm(web, "/Registration/Find", "/Registration/EditService", shirt.Select(p => p.Item1 == "RegistrationId" ? (p.Item1, "2") : p.Item1 == "EventId" ? (p.Item1, mine.Id.ToString()) : p.Item1 == "Count" ? (p.Item1, "9") : p).ToArray());
+            Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/EditService", Shirt(ev.Id, 2, 3))).StatusCode);
+            var foreignService = await PostForm(web, "/Registration/Find", "/Registration/EditService", Shirt(mine.Id, 2, 9));
             Assert.EndsWith("notFound=True", foreignService.Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.Forbidden, (await PostForm(web, "/Registration/Find", "/Registration/Edit?" + Of(ev, 1), ("model.EventId", mine.Id.ToString()),
                 ("model.RegistrationId", "1"), ("model.Name", "Jiný"), ("model.Surname", "Novák"), ("model.RegistrationDate", "2027-01-01T00:00"))).StatusCode);
