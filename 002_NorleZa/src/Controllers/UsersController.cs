@@ -20,12 +20,12 @@ namespace NorleZa.Controllers
         private readonly ApplicationDbContext _applicationDbContext;
 
         public UsersController(
-            ApplicationDbContext configurationDbContext,
+            ApplicationDbContext applicationDbContext,
             RoleManager<IdentityRole> roleManager,
             UserManager<ApplicationUser> userManager
             )
         {
-            _applicationDbContext = configurationDbContext;
+            _applicationDbContext = applicationDbContext;
             _roleManager = roleManager;
             _userManager = userManager;
         }
@@ -68,18 +68,18 @@ namespace NorleZa.Controllers
         {
             if (ModelState.IsValid)
             {
-                var vm = new ApplicationUser
+                var user = new ApplicationUser
                 {
                     UserName = model.Username,
                     Email = model.Email,
                 };
 
-                var result = await _userManager.CreateAsync(vm, model.Password);
+                var result = await _userManager.CreateAsync(user, model.Password);
                 if (result.Succeeded)
                 {
                     if (model?.Roles?.Count() > 0)
                     {
-                        await _userManager.AddToRolesAsync(vm, model.Roles);
+                        await _userManager.AddToRolesAsync(user, model.Roles);
                     }
 
                     return RedirectToAction("Index");
