@@ -354,11 +354,11 @@ namespace SelneRix.Controllers
         public IActionResult ExternalLinksDelete(int id=0, int eventId=0)
         {
 
-            var originalExternarlink = _context.ExternalLinks.Include(p => p.Event).ThenInclude(p=>p.Administrators).Where(p=> p.ExternalLinkId == id && (User.IsInRole("admin") || p.Event.Administrators.Any(x=>x.UserId==UserId)))
+            var originalExternalLink = _context.ExternalLinks.Include(p => p.Event).ThenInclude(p=>p.Administrators).Where(p=> p.ExternalLinkId == id && (User.IsInRole("admin") || p.Event.Administrators.Any(x=>x.UserId==UserId)))
         .FirstOrDefault();
-            if (originalExternarlink != null)
+            if (originalExternalLink != null)
             {
-                _context.Entry(originalExternarlink).State = EntityState.Deleted;
+                _context.Entry(originalExternalLink).State = EntityState.Deleted;
                 _context.SaveChanges();
             }
 

@@ -88,7 +88,7 @@ namespace SelneRix.Controllers
                 return Forbid();
             }
 
-            var registration = GetRegistraionDetails(eventId, registrationId);
+            var registration = GetRegistrationDetails(eventId, registrationId);
 
             if (registration == null)
             {
@@ -101,7 +101,7 @@ namespace SelneRix.Controllers
             return View(registration);
         }
 
-        private Registration GetRegistraionDetails(int eventId, int registrationId)
+        private Registration GetRegistrationDetails(int eventId, int registrationId)
         {
             return _context.Registrations.Where(p => p.EventId == eventId && p.RegistrationId == registrationId)
                 .Include(p => p.Route)
@@ -123,7 +123,7 @@ namespace SelneRix.Controllers
                 return Forbid();
             }
             
-            var registration = GetRegistraionDetails(eventId, registrationId);
+            var registration = GetRegistrationDetails(eventId, registrationId);
 
             if (registration == null)
             {
@@ -255,7 +255,7 @@ namespace SelneRix.Controllers
             
             GetRegistrationServices(baseQuery, model);
 
-            GenerateCollectionsForEditRegistraion(eventId, model);
+            GenerateCollectionsForEditRegistration(eventId, model);
 
             ViewBag.Saved = saved;
             ViewBag.NoEdit = noEdit;
@@ -279,7 +279,7 @@ namespace SelneRix.Controllers
                 .FirstOrDefault();
         }
 
-        private void GenerateCollectionsForEditRegistraion(int eventId, EditRegistrationViewModel data)
+        private void GenerateCollectionsForEditRegistration(int eventId, EditRegistrationViewModel data)
         {
             data.AvailableRoutes = _context.Routes.Where(p => p.EventId == eventId)
                 .Select(p => new SelectListItem
@@ -360,7 +360,7 @@ namespace SelneRix.Controllers
 
             GetRegistrationServices(baseQuery, model);
 
-            GenerateCollectionsForEditRegistraion(eventId, model);
+            GenerateCollectionsForEditRegistration(eventId, model);
 
             return View(model);
         }

@@ -199,7 +199,7 @@ namespace SelneRix.Tools
 
         private int CalculateOrder(CheckpointPass first, CheckpointPass last, TimeSpan time)
         {
-            var resultsForComparision = _context.CheckpointPasses.Where(p => p.EventId == _registration.EventId &&
+            var resultsForComparison = _context.CheckpointPasses.Where(p => p.EventId == _registration.EventId &&
                                                                   (p.CheckpointId == first.CheckpointId || p.CheckpointId == last.CheckpointId) &&
                                                                   p.Registration.RouteId == _registration.RouteId &&
                                                                   p.Registration.CheckpointPasses.Count == _registration.CheckpointPasses.Count)
@@ -208,7 +208,7 @@ namespace SelneRix.Tools
             CheckpointPass tempFirst = null;
             CheckpointPass tempFinish = null;
             var order = 1;
-            foreach (var checkpoint in resultsForComparision)
+            foreach (var checkpoint in resultsForComparison)
             {
                 if (checkpoint.CheckpointId == first.CheckpointId)
                 {

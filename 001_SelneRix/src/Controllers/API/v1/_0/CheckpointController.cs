@@ -26,14 +26,14 @@ namespace SelneRix.Controllers.API.v1._0
         [Route("list/{eventId}")]
         public IActionResult List(int eventId)
         {
-            var register = _context.Events.Include(p => p.Checkpoints).Where(p => p.EventId == eventId).FirstOrDefault();
-            if (register == null)
+            var ev = _context.Events.Include(p => p.Checkpoints).Where(p => p.EventId == eventId).FirstOrDefault();
+            if (ev == null)
                 return NotFound("Specified event not found.");
             if (!UserHasAccessToEvent(eventId))
             {
                 return Forbid("User cannot access specified event");
             }
-            return new ObjectResult(register.Checkpoints.Select(p => new CheckpointListViewModel
+            return new ObjectResult(ev.Checkpoints.Select(p => new CheckpointListViewModel
             {
                 CheckpointId = p.CheckpointId,
                 Description = p.Description,

@@ -39,16 +39,16 @@ namespace SelneRix.Controllers.API.v1._0
 
         private RegistrationForm GetRegistrationForm(Event ev)
         {
-            RegistrationForm regForrm = new RegistrationForm
+            RegistrationForm regForm = new RegistrationForm
             {
                 EventId = ev.EventId,
                 EventName = ev.Name,
                 RegistrationDate = DateTime.Now
             };
 
-            AddRoutesToForm(regForrm);
-            AddServicesToForm(regForrm);
-            return regForrm;
+            AddRoutesToForm(regForm);
+            AddServicesToForm(regForm);
+            return regForm;
         }
 
         private void AddServicesToForm(RegistrationForm regForm, Registration reg = null)
