@@ -326,7 +326,7 @@ namespace SelneRix.Controllers.API.v1._0
 
 
                     var remainingCount = (option.Capacity - (service.Countable
-                        ? (int?)availableCapacity.Sum(p => p.Count) : (int?)availableCapacity.Count()));
+                        ? availableCapacity.Sum(p => p.Count) : availableCapacity.Count()));
 
                     if (remainingCount == null) remainingCount = option.Capacity;
 
