@@ -39,21 +39,21 @@ namespace SelneRix.Tools
                 WidthPercentage = 100,
                 SpacingBefore = 10f
             };
-            pageTable.DefaultCell.Border = 0;
+            pageTable.DefaultCell.Border = Rectangle.NO_BORDER;
 
             PdfPTable colTable1 = new PdfPTable(new float[] { 1f })
             {
                 WidthPercentage = 100,
             };
-            pageTable.DefaultCell.Border = 0;
-            colTable1.DefaultCell.Border = 0;
+            pageTable.DefaultCell.Border = Rectangle.NO_BORDER;
+            colTable1.DefaultCell.Border = Rectangle.NO_BORDER;
 
             var infoTable = GetInfoTable();
             var checkPointsTable = GetCheckpointsTable();
             var serviceTable = GetServicesTable();
 
-            colTable1.AddCell(new PdfPCell(infoTable) { Border = 0 });
-            colTable1.AddCell(new PdfPCell(serviceTable) { Border = 0, PaddingTop = 15 });
+            colTable1.AddCell(new PdfPCell(infoTable) { Border = Rectangle.NO_BORDER });
+            colTable1.AddCell(new PdfPCell(serviceTable) { Border = Rectangle.NO_BORDER, PaddingTop = 15 });
 
             pageTable.AddCell(colTable1);
             pageTable.AddCell(checkPointsTable);
@@ -67,37 +67,37 @@ namespace SelneRix.Tools
         private PdfPTable GetServicesTable()
         {
             PdfPTable serviceTable = new PdfPTable(new float[] { 6f, 2f, 2.5f });
-            serviceTable.DefaultCell.Border = 0;
+            serviceTable.DefaultCell.Border = Rectangle.NO_BORDER;
             serviceTable.WidthPercentage = 100;
-            serviceTable.AddCell(new PdfPCell(new Phrase("Objednané služby", FONT_H2)) { Colspan = 3, Border = 0, PaddingBottom = 5 });
-            serviceTable.AddCell(new PdfPCell(new Phrase("Název", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
-            serviceTable.AddCell(new PdfPCell(new Phrase("Množství", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
-            serviceTable.AddCell(new PdfPCell(new Phrase("Cena za j.", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
+            serviceTable.AddCell(new PdfPCell(new Phrase("Objednané služby", FONT_H2)) { Colspan = 3, Border = Rectangle.NO_BORDER, PaddingBottom = 5 });
+            serviceTable.AddCell(new PdfPCell(new Phrase("Název", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
+            serviceTable.AddCell(new PdfPCell(new Phrase("Množství", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
+            serviceTable.AddCell(new PdfPCell(new Phrase("Cena za j.", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
 
             foreach (var service in _registration.SelectedServices)
             {
                 var serviceName = service.ServiceOption.Service.Name;
                 if (!String.IsNullOrWhiteSpace(service.ServiceOption.Name))
                     serviceName += " - " + service.ServiceOption.Name;
-                serviceTable.AddCell(new PdfPCell(new Phrase(serviceName, FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
-                serviceTable.AddCell(new PdfPCell(new Phrase(service.Count.ToString(), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
-                serviceTable.AddCell(new PdfPCell(new Phrase(service.ServiceOption.Price.ToString() + " Kč", FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
+                serviceTable.AddCell(new PdfPCell(new Phrase(serviceName, FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
+                serviceTable.AddCell(new PdfPCell(new Phrase(service.Count.ToString(), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
+                serviceTable.AddCell(new PdfPCell(new Phrase(service.ServiceOption.Price.ToString() + " Kč", FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
             }
 
             var priceTable = new PdfPTable(new float[] { 1f, 2f });
-            priceTable.DefaultCell.Border = 0;
+            priceTable.DefaultCell.Border = Rectangle.NO_BORDER;
             priceTable.DefaultCell.VerticalAlignment = Element.ALIGN_TOP;
 
             var price = _registration.SelectedServices.Sum(p => p.Count * p.ServiceOption.Price);
 
-            priceTable.AddCell(new PdfPCell(new Phrase("Celkem", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            priceTable.AddCell(new PdfPCell(new Phrase("Celkem", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             priceTable.AddCell(new Phrase(price.ToString() + " Kč", FONT_NORMAL));
-            priceTable.AddCell(new PdfPCell(new Phrase("Uhrazeno", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            priceTable.AddCell(new PdfPCell(new Phrase("Uhrazeno", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             priceTable.AddCell(new Phrase(_registration.AmountPaid.ToString() + " Kč", FONT_NORMAL));
-            priceTable.AddCell(new PdfPCell(new Phrase("Zbývá zaplatit", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            priceTable.AddCell(new PdfPCell(new Phrase("Zbývá zaplatit", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             priceTable.AddCell(new Phrase((price - _registration.AmountPaid).ToString() + " Kč", FONT_NORMAL));
 
-            serviceTable.AddCell(new PdfPCell(priceTable) { Colspan = 3, Border = 0, PaddingTop = 5 });
+            serviceTable.AddCell(new PdfPCell(priceTable) { Colspan = 3, Border = Rectangle.NO_BORDER, PaddingTop = 5 });
 
             return serviceTable;
         }
@@ -105,14 +105,14 @@ namespace SelneRix.Tools
         private PdfPTable GetCheckpointsTable()
         {
             PdfPTable checkPointTable = new PdfPTable(new float[] { 0.75f, 4f, 3f });
-            checkPointTable.DefaultCell.Border = 0;
+            checkPointTable.DefaultCell.Border = Rectangle.NO_BORDER;
             checkPointTable.WidthPercentage = 100;
 
-            checkPointTable.AddCell(new PdfPCell(new Phrase("Průchody stanovišti", FONT_H2)) { Colspan = 3, Border = 0, PaddingBottom = 5 });
+            checkPointTable.AddCell(new PdfPCell(new Phrase("Průchody stanovišti", FONT_H2)) { Colspan = 3, Border = Rectangle.NO_BORDER, PaddingBottom = 5 });
 
-            checkPointTable.AddCell(new PdfPCell(new Phrase("#", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
-            checkPointTable.AddCell(new PdfPCell(new Phrase("Název", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
-            checkPointTable.AddCell(new PdfPCell(new Phrase("Čas průchodu", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 2 });
+            checkPointTable.AddCell(new PdfPCell(new Phrase("#", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
+            checkPointTable.AddCell(new PdfPCell(new Phrase("Název", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
+            checkPointTable.AddCell(new PdfPCell(new Phrase("Čas průchodu", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.BOTTOM_BORDER });
 
             CheckpointPass startPass = null;
             CheckpointPass finishPass = null;
@@ -122,7 +122,7 @@ namespace SelneRix.Tools
             var missedSomething = false;
             foreach (var checkpoint in routeCheckpoints.OrderBy(p => p.Order))
             {
-                checkPointTable.AddCell(new PdfPCell(new Phrase(checkpoint.Order.ToString(), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
+                checkPointTable.AddCell(new PdfPCell(new Phrase(checkpoint.Order.ToString(), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
                 string title = checkpoint.Checkpoint.Name;
 
                 if (i == 0)
@@ -134,16 +134,16 @@ namespace SelneRix.Tools
                     title += " (cíl)";
                 }
 
-                checkPointTable.AddCell(new PdfPCell(new Phrase(title, FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
+                checkPointTable.AddCell(new PdfPCell(new Phrase(title, FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
                 var pass = _registration.CheckpointPasses.Where(p => p.CheckpointId == checkpoint.CheckpointId).FirstOrDefault();
                 if (pass != null)
                 {
-                    checkPointTable.AddCell(new PdfPCell(new Phrase(pass.Time.ToString("dd.MM.yyy HH:mm:ss"), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = 1 });
+                    checkPointTable.AddCell(new PdfPCell(new Phrase(pass.Time.ToString("dd.MM.yyy HH:mm:ss"), FONT_NORMAL)) { HorizontalAlignment = Element.ALIGN_LEFT, Border = Rectangle.TOP_BORDER });
                 }
                 else
                 {
                     missedSomething = true;
-                    checkPointTable.AddCell(new PdfPCell() { Border = 1 });
+                    checkPointTable.AddCell(new PdfPCell() { Border = Rectangle.TOP_BORDER });
                 }
 
                 if (i == 0)
@@ -158,41 +158,41 @@ namespace SelneRix.Tools
             }
 
             var tableOfInfo = new PdfPTable(new float[] { 1f, 2f });
-            tableOfInfo.DefaultCell.Border = 0;
+            tableOfInfo.DefaultCell.Border = Rectangle.NO_BORDER;
             tableOfInfo.DefaultCell.VerticalAlignment = Element.ALIGN_TOP;
 
             if (_registration.Route != null)
             {
-                tableOfInfo.AddCell(new PdfPCell(new Phrase("Trasa", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                tableOfInfo.AddCell(new PdfPCell(new Phrase("Trasa", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 tableOfInfo.AddCell(new Phrase(_registration.Route.Name, FONT_NORMAL));
                 if (_registration.Route.Length.HasValue)
                 {
-                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Délka trasy", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Délka trasy", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                     tableOfInfo.AddCell(new Phrase(_registration.Route.Length.Value.ToString() + " km", FONT_NORMAL));
                 }
             }
             if (startPass != null && finishPass != null)
             {
-                tableOfInfo.AddCell(new PdfPCell(new Phrase("Celkový čas", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                tableOfInfo.AddCell(new PdfPCell(new Phrase("Celkový čas", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 var time = finishPass.Time.Subtract(startPass.Time);
                 tableOfInfo.AddCell(new Phrase(time.ToString(), FONT_NORMAL));
 
                 if (_registration.Route.Length.HasValue)
                 {
-                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Průměrná rychlost", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Průměrná rychlost", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                     tableOfInfo.AddCell(new Phrase((_registration.Route.Length.Value / time.TotalHours).ToString() + " km/h", FONT_NORMAL));
                 }
 
                 if (!missedSomething)
                 {
-                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Celkové pořadí", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                    tableOfInfo.AddCell(new PdfPCell(new Phrase("Celkové pořadí", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                     var order = CalculateOrder(startPass, finishPass, time);
                     tableOfInfo.AddCell(new Phrase(order.ToString() + ".", FONT_NORMAL));
                 }
             }
 
 
-            checkPointTable.AddCell(new PdfPCell(tableOfInfo) { Colspan = 3, Border = 0, PaddingTop = 5 });
+            checkPointTable.AddCell(new PdfPCell(tableOfInfo) { Colspan = 3, Border = Rectangle.NO_BORDER, PaddingTop = 5 });
 
             return checkPointTable;
         }
@@ -235,45 +235,45 @@ namespace SelneRix.Tools
         {
             PdfPTable infoTable = new PdfPTable(new float[] { 1f, 2f });
             infoTable.WidthPercentage = 100;
-            infoTable.DefaultCell.Border = 0;
+            infoTable.DefaultCell.Border = Rectangle.NO_BORDER;
             infoTable.DefaultCell.VerticalAlignment = Element.ALIGN_TOP;
 
-            infoTable.AddCell(new PdfPCell(new Phrase("Účastník", FONT_H2)) { Colspan = 2, Border = 0, PaddingBottom = 5 });
-            infoTable.AddCell(new PdfPCell(new Phrase("Jméno a přijmení", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            infoTable.AddCell(new PdfPCell(new Phrase("Účastník", FONT_H2)) { Colspan = 2, Border = Rectangle.NO_BORDER, PaddingBottom = 5 });
+            infoTable.AddCell(new PdfPCell(new Phrase("Jméno a přijmení", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             infoTable.AddCell(new Phrase(String.Format("{0} {1}",
                     _registration.Name,
                     _registration.Surname), FONT_NORMAL));
 
             if (_registration.BirthDate != null)
             {
-                infoTable.AddCell(new PdfPCell(new Phrase("Datum narození", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                infoTable.AddCell(new PdfPCell(new Phrase("Datum narození", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 infoTable.AddCell(new Phrase(_registration.BirthDate?.ToString("dd.MM.yyyy"), FONT_NORMAL));
             }
 
-            infoTable.AddCell(new PdfPCell(new Phrase("Číslo registrace", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            infoTable.AddCell(new PdfPCell(new Phrase("Číslo registrace", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             infoTable.AddCell(new Phrase(_registration.RegistrationId.ToString(), FONT_NORMAL));
-            infoTable.AddCell(new PdfPCell(new Phrase("Datum registrace", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+            infoTable.AddCell(new PdfPCell(new Phrase("Datum registrace", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
             infoTable.AddCell(new Phrase(_registration.RegistrationDate.ToString("dd.MM.yyyy HH:mm"), FONT_NORMAL));
 
             if (!String.IsNullOrEmpty(_registration.IdentificationNumber))
             {
-                infoTable.AddCell(new PdfPCell(new Phrase("Číslo průkazu", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                infoTable.AddCell(new PdfPCell(new Phrase("Číslo průkazu", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 infoTable.AddCell(new Phrase(_registration.IdentificationNumber, FONT_NORMAL));
             }
 
             if (!String.IsNullOrEmpty(_registration.Email))
             {
-                infoTable.AddCell(new PdfPCell(new Phrase("Email", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                infoTable.AddCell(new PdfPCell(new Phrase("Email", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 infoTable.AddCell(new Phrase(_registration.Email, FONT_NORMAL));
             }
             if (!String.IsNullOrEmpty(_registration.Phone))
             {
-                infoTable.AddCell(new PdfPCell(new Phrase("Telefon", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                infoTable.AddCell(new PdfPCell(new Phrase("Telefon", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 infoTable.AddCell(new Phrase(_registration.Phone, FONT_NORMAL));
             }
             if (!String.IsNullOrEmpty(_registration.Address))
             {
-                infoTable.AddCell(new PdfPCell(new Phrase("Adresa", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = 0 });
+                infoTable.AddCell(new PdfPCell(new Phrase("Adresa", FONT_BOLD)) { HorizontalAlignment = Element.ALIGN_RIGHT, Border = Rectangle.NO_BORDER });
                 infoTable.AddCell(new Phrase(_registration.Address, FONT_NORMAL));
             }
 
